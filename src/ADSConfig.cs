@@ -123,6 +123,9 @@ namespace ADSModule
             [WebSetting("Overlay Manifest URL", "An URL with AMP Manifest metadata", false, "", "", "", false, "https://example.com/overlaymanifest.json")]
             public string OverlayManifestURL = "";
             
+            [WebSetting("Apply Defaults to Template Instances", "Whether the Default Settings are applied to instances created by template deployments.")]
+            public bool ApplyToNewInstances = true;
+
             [WebSetting("Default Post-create Action", "What should the application do by default in newly created instances.")]
             public PostCreateAppActions DefaultPostCreate = PostCreateAppActions.UpdateAndStartOnce;
         }
@@ -207,6 +210,12 @@ namespace ADSModule
             /// Unlike every other field in this section, this one carries no WebSetting attribute.
             /// </summary>
             public string LocalAuxDataDir = "localaux";
+
+            public bool NoUserSetup = false;
+
+            public int TemplateDeployments = 0;
+
+            public int TemplateDeploymentCallbacks = 0;
 
             [WebSetting("Automatically Reactivate Instances", "If an instance fails to start due to a licence failure, ADS will attempt to automatically reactivate it.", false, "", "", "license")]
             public bool AutoReactivate = true;

@@ -3,7 +3,6 @@ using ModuleShared;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations.Schema;
-using static ADSModule.ADSPackages;
 
 namespace ADSModule {
     /// <summary>
@@ -49,6 +48,9 @@ namespace ADSModule {
         List<string> Tags { get; set; }
         string TagsList { get; set; }
         Uri URL { get; set; }
+
+        string Moniker => FriendlyName;
+        string RemoteURL => URL?.ToString();
 
         string ToString();
     }

@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WebMethods;
+using static ADSModule.WebMethods;
 
 namespace ADSModule
 {

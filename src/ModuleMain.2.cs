@@ -1,4 +1,3 @@
-using GSMyAdmin.Authentication;
 using Microsoft.AspNetCore.Http;
 using ModuleShared;
 using ModuleShared.Authentication;
@@ -75,7 +74,9 @@ public sealed partial class ModuleMain : AppModule, IUpdateInterval, IDisposable
     public readonly ICacheProvider<string, object> cache;
 
 
-    private readonly IDataStoreProvider data;
+    internal readonly IDataStoreProvider data;
+
+    private readonly MetricsServer MetricsInfoServer;
 
     private DateTime lastRemoteStoreRefresh = DateTime.MinValue;
         
@@ -129,7 +130,24 @@ public sealed partial class ModuleMain : AppModule, IUpdateInterval, IDisposable
 
         this.rm = new RemoteADSController(data, tokens, log, tasks, messages, this.config, instanceInfo, MetricsServer_MetricsReceived);
 
+        this.MetricsInfoServer = new MetricsServer(this.config.Network.MetricsServerPort);
+        this.MetricsInfoServer.MetricsReceived += MetricsServer_MetricsReceived;
+
         updateHandler.NewVersionAvailable += UpdateHandler_NewVersionAvailable;
+    }
+
+    /// <summary>
+    /// Joins the settings and the remote targets' list changes to their handlers, then applies the
+    /// current settings once.
+    /// </summary>
+    private void Start() {
+        config.SettingModified += Config_SettingModified;
+        rm.InstanceListChanged += Rm_InstanceListChanged;
+        Config_SettingModified(this, null);
+    }
+
+    private void ConfigSaveSourceRequested(object sender, EventArgs e) {
+        config.Save();
     }
 
     private void UpdateHandler_NewVersionAvailable(object sender, ModuleShared.PluginFeatures.UpdateAvailableEventArgs e) {
@@ -185,6 +203,7 @@ public sealed partial class ModuleMain : AppModule, IUpdateInterval, IDisposable
         app = new CompositeServerStatus(log, this);
         methods = new WebMethods(tasks, platform, log, this, rm, tokens, instanceInfo, auth, datastoreManager, messages);
         rm.InvalidatePermissions = methods.InvalidateInstancePermissionsCache;
+        rm.SupportedApplications = methods.GetSupportedApplications;
 
         features.RegisterFeature<IInstanceAuthInfoProvider>(methods);
 
@@ -225,6 +244,7 @@ public sealed partial class ModuleMain : AppModule, IUpdateInterval, IDisposable
 
         // This takes a while. Running it in-line delays our startup vs the controller
         vds = new FileManagerPlugin.VirtualDirectoryService(log);
+        datastoreManager.PostInit(im, vds);
         // vds is assigned before this thread starts because RefreshInstances reads
         // vds.Directories.
         new Thread(RefreshInstances) { Name = "ADS Instance-Refresh thread", IsBackground = true }.Start();

@@ -201,6 +201,8 @@ namespace ADSModule
 
         public string BaseDirectory { get; set; }
 
+        public System.Drawing.Rectangle LogoBounds { get; set; }
+
         public Architecture SupportedPlatforms { get; }
 
         public bool ReadyToUpdate => true;
@@ -255,6 +257,11 @@ namespace ADSModule
         /// The path to a directory or zip to overlay over the template
         /// </summary>
         public string? ZipOverlayPath { get; set; }
+
+        /// <summary>
+        /// Where a signed notice of each finished deployment of this template is posted
+        /// </summary>
+        public string? CallbackURL { get; set; }
 
         public bool StartOnBoot { get; set; }
 

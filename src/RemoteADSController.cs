@@ -10,7 +10,7 @@ using ModuleShared;
 
 namespace ADSModule
 {
-    public sealed class RemoteADSController : IDisposable
+    public sealed partial class RemoteADSController : IDisposable
     {
         private static readonly TimeSpan RemoteTaskWaitLimit = TimeSpan.FromMinutes(30);
         private readonly IDataStoreProvider data;

@@ -6,7 +6,7 @@ using SQLiteNetExtensions.Attributes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WebMethods;
+using static ADSModule.WebMethods;
 
 namespace ADSModule
 {

@@ -1,9 +1,4 @@
-using ADSModule.Controllers;
-using AMWrapper;
-using Generic.HTTP;
 using InstanceManagerPlugin;
-using InstanceManagerPlugin.Local;
-using InstanceManagerPlugin.Remote;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using System.ComponentModel.DataAnnotations.Schema;

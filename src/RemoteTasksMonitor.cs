@@ -527,7 +527,7 @@ namespace ADSModule
 							ApplyInstanceDelta(delta);
 							// Each update is pushed only to users who may manage that instance,
 							// not the whole group.
-							var instPermission = $"Instances.{delta.Instance}.Manage";
+							var instPermission = $"Instances.{delta.Instance.InstanceID}.Manage";
 							Messages.Push("instupdate", delta, permission: instPermission);
 							break;
 						}

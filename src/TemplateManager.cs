@@ -1,7 +1,5 @@
 using System.Linq.Expressions;
 
-using SylaLor.Authentication;
-
 using InstanceManagerPlugin;
 
 using ModuleShared;

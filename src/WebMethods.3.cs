@@ -54,7 +54,7 @@ namespace ADSModule
 
 			// The mode checks come after the host rewrite, but the rewritten host is only used
 			// once a Controller or Hybrid mode has passed them.
-			if (module.config.ADS.Mode == ADSConfig.SetupMode.NotConfigured)
+			if (module.config.ADS.Mode == ADSConfig.SetupMode.NotSet)
 				return ActionResult.FailureReason("This ADS instance has not yet been configured. Please configure it as a controller or hybrid instance before registering a target.");
 			if (module.config.ADS.Mode == ADSConfig.SetupMode.Standalone || module.config.ADS.Mode == ADSConfig.SetupMode.Target)
 				return ActionResult.FailureReason($"This ADS instance is configured in {module.config.ADS.Mode} mode. Targets can only be added to Controllers or Hybrid ADS instances.");

@@ -6,16 +6,13 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using ADSModule.Controllers;
-using ADSModule.ServiceConfigRepos;
 using ADSModule.Specs;
-using ADSModule.TemplateRepos;
 using InstanceManagerPlugin;
 using Microsoft.AspNetCore.Http;
 using ModuleShared;
 using ModuleShared.Auditing;
 using ModuleShared.Authentication;
 using ModuleShared.Network.HTTP;
-using ModuleShared.Utilities.Json;
 using Newtonsoft.Json;
 
 namespace ADSModule
@@ -113,7 +110,7 @@ namespace ADSModule
 				return taskNotAvailableReason;
 			}
 
-			ApplicationTemplate template = templateManager.GetTemplate(TemplateID);
+			DeploymentTemplate template = templateManager.GetTemplate(TemplateID);
 			// Null collections are normalised to empty so the tag union and target checks below
 			// can use them without null checks.
 			RequiredTags ??= [];
@@ -157,7 +154,7 @@ namespace ADSModule
 			// allowed.
 			if(!InstanceInfo.HasFeature(LicenceFeatures.Commercial)
 			   && !string.IsNullOrWhiteSpace(NewUsername)
-			   && auth.GetUserInfo(NewUsername) == null)
+			   && await auth.GetUserInfo(NewUsername) == null)
 			{
 				return RunningTask.FailureReason("Deploying templates with auto-generated users requires the Commercial Usage licence feature.");
 			}
@@ -262,7 +259,7 @@ namespace ADSModule
 					try
 					{
 						log.Info("Beginning template deployment to " + remote.Moniker);
-						RunningTask subTask = await remote.ProvisionFromTemplate(template, Secret, FriendlyName, NewUsername, NewPassword, NewEmail, PostCreate, ExtraProvisionSettings);
+						RunningTask subTask = await ProvisionFromTemplate(remote, template, Secret, FriendlyName, NewUsername, NewPassword, NewEmail, PostCreate, ExtraProvisionSettings);
 
 						subTask.ParentTask = task;
 						await subTask.Finished.ConfigureAwait(false);
@@ -298,7 +295,7 @@ namespace ADSModule
 										};
 										HttpResponseMessage sendCallbackResponse = await task.PerformHTTPRequestAsync(HttpMethod.Post, url, headers, jsonPayload, HTTPCommon.MimeJSON, "Trigger-TemplateCallback");
 
-										if(sendCallbackResponse.StatusCode == HttpStatusCode.TooEarly)
+										if(sendCallbackResponse.StatusCode == (HttpStatusCode)425)
 										{
 											//Retry the request, it's not our fault
 											signature = template.CreateSecureRequestSignature(jsonPayload, timestamp, 0, out nonce);
@@ -354,7 +351,7 @@ namespace ADSModule
 			return task;
 		}
 		[AMPAPI("Get community page dynamic content", AMPPermission.ConfigureInstances)]
-		[APIParameterDocumentation(RequestFields = "ServerId = instance id", ResultFields = "HTML formatted as text")]
+		[APIParameterDocumentation(RequestFields = ["ServerId = instance id"], ResultFields = "HTML formatted as text")]
 		public async Task CommunityPage(HttpContext context, string serverId)
 		{
 			if(!module.config.Community.EnableCommunityPages)

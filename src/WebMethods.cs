@@ -3,9 +3,9 @@ using System.ComponentModel;
 using InstanceManagerPlugin;
 using ModuleShared;
 using ModuleShared.Authentication;
+using Microsoft.AspNetCore.Http;
 using steamcmdplugin;
 using Newtonsoft.Json;
-using GSMyAdmin.Authentication;
 using System.Security.Cryptography;
 using System.Net.WebSockets;
 using JsonException = Newtonsoft.Json.JsonException;
@@ -286,7 +286,8 @@ namespace ADSModule
             [ParameterDescriptionAttribute("0: Do Nothing, 1: Update Once, 2: Update Always, 3: Update and Start Once, 4: Update and Start Always, 5. Start Always")]
             PostCreateAppActions PostCreate = PostCreateAppActions.NoActionOnce,
             [ParameterDescriptionAttribute("A dictionary of setting nodes and values to create the new instance with. Identical in function to the provisioning arguments in the template itself.")]
-            Dictionary<string, string> ExtraProvisionSettings = null
+            Dictionary<string, string> ExtraProvisionSettings = null,
+            HttpRequest request = null
             )
         {
             // Without a template manager this returns null rather than a failed task.
@@ -439,8 +440,8 @@ namespace ADSModule
                 }
             }
 
-            // Port is filled only when an existing lease is found. It is also the value
-            // substituted for {PORT} in the endpoint URLs below.
+            // Port is filled only when an existing lease is found. The endpoint URLs below take
+            // the port the target leased instead.
             if (remotes.TryGetExistingLease(Controller.RemoteInstance.TargetId.Value, portLease.LeaseData.Port, portLease.LeaseData.UseEthernet, out var Port))
             {
                 if (NoPreset)
@@ -616,7 +617,7 @@ namespace ADSModule
             foreach (var ep in App.Endpoints)
             {
                 var uiTemplate = Target.KVPToTemplateUri(ep);
-                var fullUrl = uiTemplate.Replace("{PORT}", Port.ToString()).Replace("{IP}", remoteInstanceCreationIP).Replace("{HOSTIP}", remoteInstanceCreationIP);
+                var fullUrl = uiTemplate.Replace("{PORT}", port.ToString()).Replace("{IP}", remoteInstanceCreationIP).Replace("{HOSTIP}", remoteInstanceCreationIP);
                 endpointInfo.Add(new EndpointInfo() { Endpoint = ep.Key, Uri = fullUrl });
             }
 
@@ -625,7 +626,7 @@ namespace ADSModule
                 // Defaults to the address of the caller of this request. It is replaced by the
                 // controller's admin endpoint host only when the controller has a TargetId and
                 // that lookup succeeds.
-                string sourceIp = HttpContext.Current.Request.ServerVariables["REMOTE_ADDR"];
+                string sourceIp = request.HttpContext.Connection.RemoteIpAddress?.ToString();
 
                 if (Controller.RemoteInstance.TargetId != null)
                 {
@@ -699,6 +700,7 @@ namespace ADSModule
             this.tokens = tokens;
             this.platform = platform;
             this.messages = messages;
+            this.tasksHub = new Controllers.TasksHub(messages);
 
             // Fitness is not set here. It is first filled in by RefreshValues.
             this.local = new LocalADSInstance() { 

@@ -1,0 +1,33 @@
+using Host;
+using Newtonsoft.Json.Linq;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ADSModule.Tests;
+
+/// <summary>Starts the host program's composition in a new data folder, with no metrics port or repositories by default.</summary>
+internal static class TestHost
+{
+    public static async Task<ModuleHost> StartAsync(object settings = null, Action<string> prepare = null)
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "ads-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var config = JObject.FromObject(new { Network = new { MetricsServerPort = 0 }, ADS = new { ConfigurationRepositories = Array.Empty<string>() } });
+        config.Merge(JObject.FromObject(settings ?? new { }));
+        File.WriteAllText(Path.Combine(folder, "ADSModule.json"), config.ToString());
+        prepare?.Invoke(folder);
+        return await ModuleHost.StartAsync(folder, 8080);
+    }
+
+    public static async Task<T> Call<T>(this ModuleHost host, string method, object args = null)
+    {
+        var (_, body) = await host.CallAsync(method, JObject.FromObject(args ?? new { }));
+        return (T)body;
+    }
+
+    public static async Task Until(Func<bool> condition, int seconds = 20)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); await Task.Delay(100))
+            Assert.True(DateTime.UtcNow < end, "timed out waiting");
+    }
+}
