@@ -8,9 +8,9 @@ namespace ADSModule.Tests;
 /// <summary>Starts the host program's composition in a new data folder, with no metrics port or repositories by default.</summary>
 internal static class TestHost
 {
-    public static async Task<ModuleHost> StartAsync(object settings = null, Action<string> prepare = null)
+    public static async Task<ModuleHost> StartAsync(object settings = null, Action<string> prepare = null, string folder = null)
     {
-        var folder = Path.Combine(Path.GetTempPath(), "ads-tests", Guid.NewGuid().ToString("N"));
+        folder ??= Path.Combine(Path.GetTempPath(), "ads-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         var config = JObject.FromObject(new { Network = new { MetricsServerPort = 0 }, ADS = new { ConfigurationRepositories = Array.Empty<string>() } });
         config.Merge(JObject.FromObject(settings ?? new { }));
@@ -18,6 +18,22 @@ internal static class TestHost
         prepare?.Invoke(folder);
         return await ModuleHost.StartAsync(folder, 8080);
     }
+
+    /// <summary>Writes an Instances.json holding these instances (each with a folder below the data folder's instances/).</summary>
+    public static Action<string> WithInstances(params object[] instances) => folder =>
+    {
+        var list = JArray.FromObject(instances);
+        foreach (JObject instance in list)
+        {
+            instance["InstanceID"] ??= Guid.NewGuid();
+            instance["Module"] ??= "GenericModule";
+            instance["AMPVersion"] ??= typeof(ModuleHost).Assembly.GetName().Version.ToString();
+            instance["Path"] ??= Path.Combine(folder, "instances", (string)instance["InstanceName"]);
+            Directory.CreateDirectory((string)instance["Path"]);
+        }
+        Directory.CreateDirectory(Path.Combine(folder, "instances"));
+        File.WriteAllText(Path.Combine(folder, "instances", "Instances.json"), list.ToString());
+    };
 
     public static async Task<T> Call<T>(this ModuleHost host, string method, object args = null)
     {

@@ -74,8 +74,7 @@ public sealed class ModuleHost : IDisposable
         if (target.GetCustomAttribute<RequiresFeaturesAttribute>() is { } features && !Info.HasFeature(features.Features))
             return (200, ActionResult.FailureReason($"This feature requires a licence with the {features.Features} feature."));
 
-        var session = new AdminSession(context?.TraceIdentifier ?? Guid.NewGuid().ToString(), context?.Connection.RemoteIpAddress?.ToString() ?? "127.0.0.1");
-        AmpSession.Current = session;
+        var session = AmpSession.Current ??= NewSession(context);
         var values = target.GetParameters().Select(p =>
         {
             if (p.ParameterType == typeof(ModuleShared.Authentication.IWebSession)) return session;
@@ -102,6 +101,9 @@ public sealed class ModuleHost : IDisposable
             return (500, ActionResult.FailureReason(inner.Message));
         }
     }
+
+    private static AdminSession NewSession(HttpContext context)
+        => new(context?.TraceIdentifier ?? Guid.NewGuid().ToString(), context?.Connection.RemoteIpAddress?.ToString() ?? "127.0.0.1");
 
     private static (object, MethodInfo)? Find(object owner, string name, Func<MethodInfo, bool> exposed)
     {
@@ -142,6 +144,8 @@ public sealed class ModuleHost : IDisposable
         });
         app.MapPost("/API/ADSModule/{method}", async (HttpContext context, string method) =>
         {
+            // The session is set here so that it holds while the answer is written as well.
+            AmpSession.Current = NewSession(context);
             var (status, body) = await host.CallAsync(method, await ReadArgs(context), context);
             if (!context.Response.HasStarted && (body != null || status != 200 || context.Response.StatusCode == 200))
                 await Write(context, status, body);
