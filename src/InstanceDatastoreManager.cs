@@ -85,7 +85,7 @@ public class InstanceDatastoreManager
 				Directory = defaultDir,
 				Tags = ["Local"],
 				Active = true,
-				IsInternal = false
+				IsInternal = true
 			};
 			data.Add(defaultDs);
 			RegisterDS(defaultDs);
@@ -376,9 +376,6 @@ public class InstanceDatastoreManager
 		var existing = data.Find<InstanceDatastore>(updatedDatastore.Id);
 		if (existing == null)
 			return ActionResult.FailureReason($"No such datastore with id {updatedDatastore.Id}");
-		// Unregistered first because the sanitised name, and with it the virtual directory key,
-		// may change.
-		UnregisterDS(existing);
 		if (existing.IsInternal)
 		{
 			if (existing.FriendlyName != updatedDatastore.FriendlyName || existing.Description != updatedDatastore.Description || existing.Directory != updatedDatastore.Directory)
@@ -396,6 +393,9 @@ public class InstanceDatastoreManager
 		updatedDatastore.InstanceLimit = Math.Max(0, updatedDatastore.InstanceLimit);
 		// Measured usage is kept from the stored record rather than taken from the caller.
 		updatedDatastore.CurrentUsageMB = existing.CurrentUsageMB;
+		// Unregistered once the update is accepted, because the sanitised name, and with it the
+		// virtual directory key, may change.
+		UnregisterDS(existing);
 		data.Update(updatedDatastore);
 		module.UpdateLocalDatastores();
 		RegisterDS(updatedDatastore);

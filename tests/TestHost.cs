@@ -41,6 +41,10 @@ internal static class TestHost
         return (T)body;
     }
 
+    /// <summary>A private field of the module's own code, for tests that begin behind a check.</summary>
+    public static T Field<T>(object owner, string name)
+        => (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(owner);
+
     public static async Task Until(Func<bool> condition, int seconds = 20)
     {
         for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); await Task.Delay(100))

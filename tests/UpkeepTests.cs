@@ -26,7 +26,7 @@ public class UpkeepTests
         using var host = await TestHost.StartAsync(prepare: TestHost.WithInstances(new { InstanceName = "Alpha01" }));
 
         await TestHost.Until(() => host.Module.Instances.Any(i => i.InstanceName == "Alpha01"));
-        var vds = (IVirtualDirectoryService)typeof(ModuleMain).GetField("vds", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host.Module)!;
+        var vds = TestHost.Field<IVirtualDirectoryService>(host.Module, "vds");
         Assert.Equal(Path.GetFullPath("instances"), vds.Directories["Datastore-DefaultDatastore"].FullName);
         Assert.True(vds.Directories.ContainsKey("Alpha01"));
     }
