@@ -205,7 +205,8 @@ public partial class WebMethods : WebMethodsBase, IPermissionNodesProvider, IIns
 	/// </summary>
 	private async Task ReadServiceTemplatesAsync(List<ApplicationSpec> data, DirectoryInfo d, RepoSpec manifest)
 	{
-        foreach (var file in d.EnumerateFiles("*.json"))
+        // The repository's own manifest.json is not an application.
+        foreach (var file in d.EnumerateFiles("*.json").Where(f => f.Name != "manifest.json"))
         {
             var hash = Utilities.GetFileHash(file.FullName);
             // Identical files are skipped by content hash across all repositories, so the first

@@ -45,6 +45,13 @@ internal static class TestHost
     public static T Field<T>(object owner, string name)
         => (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(owner);
 
+    public static int FreePort()
+    {
+        using var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        return ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+    }
+
     public static async Task Until(Func<bool> condition, int seconds = 20)
     {
         for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); await Task.Delay(100))

@@ -32,17 +32,15 @@ public sealed class ModuleHost : IDisposable
         Directory.CreateDirectory(dataFolder);
         Directory.SetCurrentDirectory(dataFolder);
         var plugin = Path.GetFullPath("Plugins/ADSModule");
-        if (!Directory.Exists(plugin))
+        var shipped = Path.Combine(AppContext.BaseDirectory, "Plugins", "ADSModule");
+        foreach (var file in Directory.EnumerateFiles(shipped, "*", SearchOption.AllDirectories))
         {
-            var shipped = Path.Combine(AppContext.BaseDirectory, "Plugins", "ADSModule");
-            foreach (var file in Directory.EnumerateFiles(shipped, "*", SearchOption.AllDirectories))
-            {
-                var copy = Path.Combine(plugin, Path.GetRelativePath(shipped, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            var copy = Path.Combine(plugin, Path.GetRelativePath(shipped, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            if (!File.Exists(copy))
                 File.Copy(file, copy);
-            }
-            Directory.CreateDirectory(Path.Combine(plugin, "DeploymentTemplates"));
         }
+        Directory.CreateDirectory(Path.Combine(plugin, "DeploymentTemplates"));
         if (!File.Exists("InstanceId.txt"))
             File.WriteAllText("InstanceId.txt", Guid.NewGuid().ToString());
 
