@@ -72,6 +72,7 @@ public sealed class ModuleHost : IDisposable
         if (target.GetCustomAttribute<RequiresFeaturesAttribute>() is { } features && !Info.HasFeature(features.Features))
             return (200, ActionResult.FailureReason($"This feature requires a licence with the {features.Features} feature."));
 
+        Log.Debug($"API call ADSModule/{method}");
         var session = AmpSession.Current ??= NewSession(context);
         var values = target.GetParameters().Select(p =>
         {

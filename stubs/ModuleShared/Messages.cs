@@ -26,7 +26,7 @@ public class MessagePusher(string source) : IPluginMessagePusher
 {
     private readonly List<(WebSocket Socket, SemaphoreSlim Lock)> clients = [];
 
-    public event EventHandler<(string Message, object Parameters)> Pushed;
+    public event EventHandler<(string Message, object Parameters, string Permission)> Pushed;
 
     public void AddClient(WebSocket socket)
     {
@@ -36,7 +36,7 @@ public class MessagePusher(string source) : IPluginMessagePusher
 
     public void Push(string message, object parameters = null, MessageClass messageClass = MessageClass.Detailed, string permission = null, CommunicationTarget target = CommunicationTarget.Plugin)
     {
-        Pushed?.Invoke(this, (message, parameters));
+        Pushed?.Invoke(this, (message, parameters, permission));
         var json = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { Source = source, Message = message, Parameters = parameters }, HostJson.Settings));
         List<(WebSocket Socket, SemaphoreSlim Lock)> open;
         lock (clients)

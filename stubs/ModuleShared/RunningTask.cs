@@ -76,6 +76,7 @@ public class RunningTask : ActionResult
         PushUpdates();
         finished.TrySetResult();
         TaskEnded?.Invoke(this, new TaskEndedEventArgs { NewState = state });
+        (Manager as RunningTasksManager)?.RemoveLater(this);
     }
 
     public void Cancel()
@@ -151,7 +152,7 @@ public interface IRunningTasksManager
     void RemoveTask(RunningTask task);
 }
 
-/// <summary>The host's task list: tasks stay listed until removed; End pushes "refreshtask".</summary>
+/// <summary>The host's task list: End pushes "refreshtask"; an ended task is removed ("removetask") 5 seconds later.</summary>
 public class RunningTasksManager(IPluginMessagePusher messages) : IRunningTasksManager
 {
     private readonly ConcurrentDictionary<Guid, RunningTask> tasks = new();
@@ -172,6 +173,8 @@ public class RunningTasksManager(IPluginMessagePusher messages) : IRunningTasksM
 
     public RunningTask RunAsync(string name, string description, bool isImportant, bool isModal, Guid? id, bool isLongRunning, bool isRemote, Func<RunningTask, Task> work)
         => CreateTask(name, description, isImportant, isModal, isLongRunning, id, isRemote).RunAsync(work);
+
+    internal void RemoveLater(RunningTask task) => _ = Task.Delay(5000).ContinueWith(_ => RemoveTask(task));
 
     public void RemoveTask(RunningTask task)
     {
