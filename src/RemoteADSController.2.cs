@@ -145,7 +145,7 @@ namespace ADSModule
 
         /// <summary>
         /// Creates an instance of the application on the target with the leased port, and ties the
-        /// lease to the target.
+        /// lease to the target. A lease whose instance is not created is released.
         /// </summary>
         internal async Task<ActionResult<Guid>> CreateRemoteInstance(int port, bool useEthernet, IInstanceManager target, ApplicationSpec app, CancellationToken token, string name, string ip, string friendlyName, bool applyDefaults, Dictionary<string, string> extraProvisionSettings = null)
         {
@@ -166,13 +166,16 @@ namespace ADSModule
                 IP = ip,
                 PortMappings = new Dictionary<string, int> { ["Application"] = port },
             };
-            if (token.IsCancellationRequested)
-                return ActionResult<Guid>.FailureReason("The deployment was cancelled.");
             var lease = FindLease(l => l.LeaseData.Port == port && l.LeaseData.UseEthernet == useEthernet);
+            var result = token.IsCancellationRequested ? ActionResult.FailureReason("The deployment was cancelled.") : await target.CreateInstance(instance, PostCreateAppActions.None);
+            if (!result.Status)
+            {
+                lease?.ReleaseLease();
+                return ActionResult<Guid>.FromActionResult(result);
+            }
             if (lease != null)
                 lease.TargetId = targetId;
-            var result = await target.CreateInstance(instance, PostCreateAppActions.None);
-            return result.Status ? ActionResult<Guid>.Success(instance.InstanceID) : ActionResult<Guid>.FromActionResult(result);
+            return ActionResult<Guid>.Success(instance.InstanceID);
         }
 
         internal Task<ActionResult<ControllerAdminUrl>> GetControllerAdminUrl(RemoteInstanceEntry entry) =>
