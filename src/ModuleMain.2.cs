@@ -245,6 +245,8 @@ public sealed partial class ModuleMain : AppModule, IUpdateInterval, IDisposable
         // This takes a while. Running it in-line delays our startup vs the controller
         vds = new FileManagerPlugin.VirtualDirectoryService(log);
         datastoreManager.PostInit(im, vds);
+        // The local group's datastores were read before the datastores were seeded.
+        UpdateLocalDatastores();
         // vds is assigned before this thread starts because RefreshInstances reads
         // vds.Directories.
         new Thread(RefreshInstances) { Name = "ADS Instance-Refresh thread", IsBackground = true }.Start();
