@@ -28,9 +28,9 @@ namespace ModuleShared.Network.HTTP
 {
     public static class HTTPCommon
     {
-        public const string HEADER_SIGNATURE = "X-AMP-Signature";
-        public const string HEADER_TIMESTAMP = "X-AMP-Timestamp";
-        public const string HEADER_NONCE = "X-AMP-Nonce";
+        public const string HEADER_SIGNATURE = "X-Signature";
+        public const string HEADER_TIMESTAMP = "X-Timestamp";
+        public const string HEADER_NONCE = "X-Nonce";
         public const string MimeJSON = "application/json";
 
         /// <summary>The key the host keeps for signing its outgoing requests.</summary>
