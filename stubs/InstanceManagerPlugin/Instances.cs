@@ -235,6 +235,11 @@ public class InstanceStatus
 
 public static class InstanceExtensions
 {
+    /// <summary>Whether the post-create action starts the instance.</summary>
+    internal static bool StartsInstance(this PostCreateAppActions postCreate)
+        => postCreate is PostCreateAppActions.StartOnce or PostCreateAppActions.StartAlways or PostCreateAppActions.UpdateAndStartOnce
+            or PostCreateAppActions.AlwaysUpdateAndStart or PostCreateAppActions.Start or PostCreateAppActions.UpdateAndStart;
+
     public static string GetNodeName(this AMPInstanceBase instance, Enum permission) => $"Instances.{instance.InstanceID}.{permission}";
     public static string GetNodeName(this InstanceSummary instance, Enum permission) => $"Instances.{instance.InstanceID}.{permission}";
 }

@@ -172,7 +172,7 @@ public class LocalInstanceManager(ILogger log, SettingStore config, EnvironmentM
     {
         if (Find(instanceId) is not { } instance)
             return ActionResult.FailureReason("No such instance.");
-        return postCreate is PostCreateAppActions.StartOnce or PostCreateAppActions.StartAlways or PostCreateAppActions.UpdateAndStartOnce or PostCreateAppActions.AlwaysUpdateAndStart or PostCreateAppActions.Start or PostCreateAppActions.UpdateAndStart
+        return postCreate.StartsInstance()
             ? await instance.Start() : ActionResult.Success;
     }
 

@@ -176,7 +176,7 @@ namespace InstanceManagerPlugin
             => Act("SetInstanceNetworkInfo", new { InstanceId = instanceId, PortMappings = portMappings, ApplicationIP = applicationIP, mustStop, AdvertisedAddress = advertisedAddress, AdvertisedAddressIncludesPort = advertisedAddressIncludesPort });
 
         public Task<ActionResult> PerformAppInstanceActions(Guid instanceId, PostCreateAppActions postCreate, CancellationToken cancellationToken, RunningTask task)
-            => postCreate is PostCreateAppActions.StartOnce or PostCreateAppActions.StartAlways or PostCreateAppActions.UpdateAndStartOnce or PostCreateAppActions.AlwaysUpdateAndStart or PostCreateAppActions.Start or PostCreateAppActions.UpdateAndStart
+            => postCreate.StartsInstance()
                 ? Act("StartInstance", new { InstanceNameOrId = instanceId }) : Task.FromResult(ActionResult.Success);
 
         public Task<int> GetPortLeasePort(int port, bool useEthernet) => Task.FromResult(port);
