@@ -71,17 +71,16 @@ public class UpkeepTests
     public async Task ConsoleKeepsNewestFortyEntries()
     {
         using var host = await TestHost.StartAsync();
-        var console = (CompositeServerStatus)host.App;
 
         for (var i = 0; i < 45; i++)
             host.Log.Info($"console line {i}");
 
-        var entries = console.GetEntriesSince().ToList();
+        var entries = host.GetConsoleEntries(null).ToList();
         Assert.Equal(40, entries.Count);
         Assert.Contains(entries, e => e.Contents == "console line 44");
         Assert.DoesNotContain(entries, e => e.Contents == "console line 4");
         var since = entries.Single(e => e.Contents == "console line 40").Timestamp;
-        Assert.All(console.GetEntriesSince(since), e => Assert.True(e.Timestamp > since));
+        Assert.All(host.GetConsoleEntries(since), e => Assert.True(e.Timestamp > since));
     }
 
     [Fact]

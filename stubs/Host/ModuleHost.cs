@@ -127,6 +127,9 @@ public sealed class ModuleHost : IDisposable
         ? Module.config.Set(node, value)
         : ActionResult.FailureReason($"No such setting {node}");
 
+    /// <summary>The application wrapper's console entries newer than since (all when null).</summary>
+    public IEnumerable<ConsoleEntry> GetConsoleEntries(DateTime? since) => ((IHasReadableConsole)App).GetEntriesSince(since);
+
     public static void MapRoutes(WebApplication app, ModuleHost host)
     {
         app.UseWebSockets();
@@ -141,6 +144,8 @@ public sealed class ModuleHost : IDisposable
             var value = args["value"];
             await Write(context, 200, host.SetConfig(args.Value<string>("node"), value?.Type == JTokenType.String ? value.Value<string>() : value?.ToString(Formatting.None)));
         });
+        app.MapPost("/API/Core/GetConsoleEntries", async (HttpContext context) =>
+            await Write(context, 200, host.GetConsoleEntries((await ReadArgs(context)).Value<DateTime?>("Since"))));
         app.MapPost("/API/ADSModule/{method}", async (HttpContext context, string method) =>
         {
             // The session is set here so that it holds while the answer is written as well.

@@ -17,7 +17,10 @@ public interface IUpdateInterval
 
 public abstract class WebMethodsBase { }
 public interface IApplicationWrapper { }
-public interface IHasReadableConsole { }
+public interface IHasReadableConsole
+{
+    IEnumerable<ConsoleEntry> GetEntriesSince(DateTime? Timestamp = null);
+}
 public interface IReportMetrics { }
 
 public interface IFeatureManager
