@@ -95,9 +95,10 @@ public class InstanceDatastoreManager
 	public IEnumerable<DatastoreSummary> GetDatastoreSummaries(bool includeDisabled = false) => data.Get<InstanceDatastore>().Where(d => d.Active).Select(x => new DatastoreSummary { Id = x.Id, FriendlyName = x.FriendlyName });
 
 	/// <summary>
-	/// An instance belongs to a datastore when its path starts with the datastore directory.
+	/// An instance belongs to a datastore when its path lies below the datastore directory, so
+	/// /srv/fast2/Inst1 is not in the datastore at /srv/fast.
 	/// </summary>
-	public IEnumerable<AMPInstanceBase> GetInstancesForDatastore(InstanceDatastore datastore) => lim.Instances.Where(i => i.Path.StartsWith(datastore.Directory));
+	public IEnumerable<AMPInstanceBase> GetInstancesForDatastore(InstanceDatastore datastore) => lim.Instances.Where(i => i.Path.StartsWith(Path.TrimEndingDirectorySeparator(datastore.Directory) + Path.DirectorySeparatorChar));
 
 	/// <summary>
 	/// An id of -1 means "pick the best datastore" rather than a stored record.
@@ -143,7 +144,7 @@ public class InstanceDatastoreManager
 		return ActionResult<InstanceDatastore>.Success(activeDatastores.OrderBy(x => x.Priority).FirstOrDefault());
 	}
 
-	public InstanceDatastore GetDatastoreForInstance(AMPInstanceBase instance) => data.Get<InstanceDatastore>().FirstOrDefault(d => instance.Path.StartsWith(d.Directory));
+	public InstanceDatastore GetDatastoreForInstance(AMPInstanceBase instance) => data.Get<InstanceDatastore>().FirstOrDefault(d => instance.Path.StartsWith(Path.TrimEndingDirectorySeparator(d.Directory) + Path.DirectorySeparatorChar));
 
 	/// <summary>
 	/// The returned task completes immediately. The move itself runs inside the RunningTask.
@@ -154,12 +155,7 @@ public class InstanceDatastoreManager
 			{
 				try
 				{
-					// The instance is stopped before any check, so it stays stopped even if the
-					// move is refused below.
-					if (InstanceToMove.Running)
-						await InstanceToMove.Stop();
-
-					if (InstanceToMove.Path.StartsWith(TargetDatastore.Directory))
+					if (InstanceToMove.Path.StartsWith(Path.TrimEndingDirectorySeparator(TargetDatastore.Directory) + Path.DirectorySeparatorChar))
 					{
 						t.End(TaskState.Failed, "Instance is already in the target datastore");
 						return;
@@ -172,6 +168,10 @@ public class InstanceDatastoreManager
 						t.End(TaskState.Failed, "Target datastore already contains an instance with the same name");
 						return;
 					}
+					// The instance is stopped only once the move has passed its checks.
+					if (InstanceToMove.Running)
+						await InstanceToMove.Stop();
+
 					InstanceToMove.Busy = true;
 
 					// The source is deleted and the path repointed only after every file has been
@@ -486,13 +486,11 @@ public class InstanceDatastoreManager
 	}
 
 	/// <summary>
-	/// A datastore with no instances returns early, so its stored usage is left unchanged.
+	/// A datastore with no instances stores a usage of 0.
 	/// </summary>
 	private async Task<ActionResult> CalculateDatastoreSizeAsync(InstanceDatastore datastore, RunningTask progressTask = null)
 	{
 		var instances = GetInstancesForDatastore(datastore);
-		if (!instances.Any())
-			return ActionResult.Success;
 
 		long totalSize = 0;
 		// The count starts at 1, so progress includes the instance being measured. The second of

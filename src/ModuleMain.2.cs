@@ -309,7 +309,7 @@ public sealed partial class ModuleMain : AppModule, IUpdateInterval, IDisposable
 
         // The list is snapshotted so starting instances doesn't change the sequence being
         // enumerated.
-        foreach(var i in im.Instances.Where(i => i.DaemonAutostart && !i.Running && i.Module != "ADS").ToList()) {
+        foreach(var i in im.Instances.Where(i => config.ADS.AutostartInstances && i.DaemonAutostart && !i.Running && i.Module != "ADS").ToList()) {
             try {
                 await i.Start();
             }

@@ -373,9 +373,9 @@ public partial class WebMethods : WebMethodsBase, IPermissionNodesProvider, IIns
 			return ActionResult.FailureReason($"This instance is running an older version of AMP, it must be upgraded to v{MinimumManageVersion} or newer.", "", new("VERMISMATCH_INST"));
 		if (instance.AMPVersion.ToString(3) == InstanceInfo.AMPVersion.ToString(3))
 			return ActionResult.Success;
-		// An instance older than ADS is allowed only if it is strictly above the minimum. Anything
-		// not accepted so far is reported as newer than ADS.
-		if (instance.AMPVersion < InstanceInfo.AMPVersion && instance.AMPVersion > MinimumManageVersion)
+		// An instance older than ADS is allowed when it is at or above the minimum. Anything not
+		// accepted so far is reported as newer than ADS.
+		if (instance.AMPVersion < InstanceInfo.AMPVersion && instance.AMPVersion >= MinimumManageVersion)
 			return ActionResult.Success;
 		return ActionResult.FailureReason($"This instance is running a newer version of AMP than this ADS instance. This instance is version {instance.AMPVersion} but this ADS instance is version {this.InstanceInfo.AMPVersion}. Please update this ADS instance.", "", new("VERMISMATCH_ADS"));
 	}

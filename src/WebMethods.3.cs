@@ -84,10 +84,10 @@ namespace ADSModule
 			IInstanceManager manager = instance.SourceInstanceManager;
 			if (manager is null) return ActionResult.FailureReason("This instance does not have an instance manager associated with it. Please report this to the AMP developers.");
 
-			// Only ports 1025 to 65535 are accepted, so privileged ports are rejected. The first
-			// offending value is reported, for example 80 gives "80 is not a valid port number." A
-			// null PortMappings throws here.
-			var invalid = PortMappings.Where(p => p.Value < 1025 || p.Value > 65535);
+			// Only ports 1024 to 65535 are accepted, so privileged ports (below 1024) are rejected. The
+			// first offending value is reported, for example 80 gives "80 is not a valid port number."
+			// A null PortMappings throws here.
+			var invalid = PortMappings.Where(p => p.Value < 1024 || p.Value > 65535);
 			if (invalid.Any())
 				return ActionResult.FailureReason($"{invalid.First().Value} is not a valid port number.");
 
@@ -158,16 +158,15 @@ namespace ADSModule
 		}
 
 		/// <summary>
-		/// The pairing of PostCreate values to StartupMode names is not one-to-one by name. For
-		/// example, ExportAndCloneStart maps to ExportAppAndCloneDoNotStart. Any value not listed
-		/// falls back to InstallFromScratch.
+		/// The pairing of PostCreate values to StartupMode names is not one-to-one by name. Any value
+		/// not listed falls back to InstallFromScratch.
 		/// </summary>
 		private static string GetStartupMode(PostCreateAppActions postCreate)
 		{
 			return postCreate switch
 			{
-				PostCreateAppActions.ExportAndCloneStopped => StartupMode.ExportAppAndCloneToNewInstance.ToString(),
-				PostCreateAppActions.ExportAndCloneStart => StartupMode.ExportAppAndCloneDoNotStart.ToString(),
+				PostCreateAppActions.ExportAndCloneStopped => StartupMode.ExportAppAndCloneDoNotStart.ToString(),
+				PostCreateAppActions.ExportAndCloneStart => StartupMode.ExportAppAndCloneToNewInstance.ToString(),
 				PostCreateAppActions.ExportAndRestore => StartupMode.ExportAppAndRestoreToExistingInstance.ToString(),
 				PostCreateAppActions.Export => StartupMode.ExportAppAndFinishInstance.ToString(),
 				PostCreateAppActions.Start => StartupMode.PerformInitialStartAndStop.ToString(),

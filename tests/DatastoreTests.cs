@@ -109,6 +109,10 @@ public class DatastoreTests
         Assert.Equal(TaskState.Completed, task.State);
         Assert.Equal(3, (await host.Call<Datastore>("GetDatastore", new { id = 1 })).CurrentUsageMB);
         Assert.Null(await host.Call<RunningTask>("RequestDatastoreSizeCalculation", new { datastoreId = 42 }));
+        await Add(host, "Empty", NewFolder());
+        var empty = await Get(host, "Empty");
+        await (await host.Call<RunningTask>("RequestDatastoreSizeCalculation", new { datastoreId = empty.Id })).Finished;
+        Assert.Equal(0, (await Get(host, "Empty")).CurrentUsageMB);
     }
 
     [Fact]
@@ -132,7 +136,8 @@ public class DatastoreTests
     [Fact]
     public async Task GetDatastoreInstancesListsInstancesInsideTheDatastore()
     {
-        using var host = await TestHost.StartAsync(prepare: TestHost.WithInstances(new { InstanceName = "Alpha01" }, new { InstanceName = "Elsewhere01", Path = NewFolder() }));
+        using var host = await TestHost.StartAsync(prepare: folder => TestHost.WithInstances(new { InstanceName = "Alpha01" }, new { InstanceName = "Elsewhere01", Path = NewFolder() },
+            new { InstanceName = "Beta01", Path = Path.Combine(folder, "instances2", "Beta01") })(folder));
 
         Assert.Equal(["Alpha01"], (await host.Call<IEnumerable<InstanceSummary>>("GetDatastoreInstances", new { datastoreId = 1 })).Select(i => i.InstanceName));
         Assert.Empty(await host.Call<IEnumerable<InstanceSummary>>("GetDatastoreInstances", new { datastoreId = 42 }));
@@ -144,7 +149,7 @@ public class DatastoreTests
         var id = Guid.NewGuid();
         using var host = await TestHost.StartAsync(prepare: TestHost.WithInstances(new { InstanceName = "Alpha01", InstanceID = id }));
         File.WriteAllText(Path.GetFullPath("instances/Alpha01/server.properties"), "motd=hi");
-        var target = NewFolder();
+        var target = Path.GetFullPath("instances2");
         await Add(host, "Archive", target);
         var archive = await Get(host, "Archive");
 
@@ -155,9 +160,18 @@ public class DatastoreTests
         Assert.Equal("motd=hi", File.ReadAllText(Path.Combine(target, "Alpha01", "server.properties")));
         Assert.False(Directory.Exists(Path.GetFullPath("instances/Alpha01")));
         await TestHost.Until(() => File.ReadAllText(Path.GetFullPath("instances/Instances.json")).Contains(Path.Combine(target, "Alpha01")));
+        var alpha = ((WebMethods)host.Methods).localInstanceManager.Instances.Single();
+        await alpha.Start();
         var again = await host.Call<RunningTask>("MoveInstanceDatastore", new { instanceId = id, datastoreId = archive.Id });
         await again.Finished;
         Assert.Equal("Instance is already in the target datastore", again.Reason);
+        Assert.True(alpha.Running);
+
+        var back = await host.Call<RunningTask>("MoveInstanceDatastore", new { instanceId = id, datastoreId = 1 });
+        await back.Finished;
+        Assert.Equal(TaskState.Completed, back.State);
+        Assert.Equal(Path.GetFullPath("instances/Alpha01"), alpha.Path);
+        Assert.False(alpha.Running);
     }
 
     [Fact]

@@ -70,7 +70,9 @@ public class InstanceTests
         Assert.StartsWith("An AMP licence key must be specified in settings to create new instances.", refused.Reason);
         Assert.Empty(((WebMethods)host.Methods).localInstanceManager.Instances);
 
-        // Behind the licence check: what the instance manager creates is taken up by the module.
+        // Behind the licence check: the clone modes' startup modes, and what the instance manager creates is taken up by the module.
+        string StartupMode(PostCreateAppActions postCreate) => (string)typeof(WebMethods).GetMethod("GetStartupMode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, [postCreate]);
+        Assert.Equal(("ExportAppAndCloneToNewInstance", "ExportAppAndCloneDoNotStart"), (StartupMode(PostCreateAppActions.ExportAndCloneStart), StartupMode(PostCreateAppActions.ExportAndCloneStopped)));
         await ((WebMethods)host.Methods).localInstanceManager.CreateInstance(new LocalAMPInstance { InstanceID = Guid.NewGuid(), Module = "Minecraft" }, PostCreateAppActions.None);
         Assert.Equal("Minecraft01", Assert.Single(await host.Call<IEnumerable<InstanceSummary>>("GetLocalInstances")).InstanceName);
         Assert.Contains("refresh", pushes);
@@ -146,10 +148,10 @@ public class InstanceTests
     {
         using var host = await StartWithAlpha();
 
-        Assert.True((await host.Call<ActionResult>("SetInstanceNetworkInfo", new { InstanceId = Alpha, PortMappings = new Dictionary<string, int> { ["Game"] = 25565 } })).Status);
+        Assert.True((await host.Call<ActionResult>("SetInstanceNetworkInfo", new { InstanceId = Alpha, PortMappings = new Dictionary<string, int> { ["Game"] = 1024 } })).Status);
         var usage = Assert.Single(await host.Call<IEnumerable<PortUsage>>("GetInstanceNetworkInfo", new { InstanceName = "Alpha01" }));
-        Assert.Equal(("Game", 25565), (usage.Name, usage.Port));
-        Assert.Equal("80 is not a valid port number.", (await host.Call<ActionResult>("SetInstanceNetworkInfo", new { InstanceId = Alpha, PortMappings = new Dictionary<string, int> { ["Web"] = 80 } })).Reason);
+        Assert.Equal(("Game", 1024), (usage.Name, usage.Port));
+        Assert.Equal("1023 is not a valid port number.", (await host.Call<ActionResult>("SetInstanceNetworkInfo", new { InstanceId = Alpha, PortMappings = new Dictionary<string, int> { ["Web"] = 1023 } })).Reason);
         Assert.Equal("70000 is not a valid port number.", (await host.Call<ActionResult>("SetInstanceNetworkInfo", new { InstanceId = Alpha, PortMappings = new Dictionary<string, int> { ["Web"] = 70000 } })).Reason);
         Assert.Equal("No such instance", (await host.Call<ActionResult>("SetInstanceNetworkInfo", new { InstanceId = Guid.NewGuid(), PortMappings = new Dictionary<string, int>() })).Reason);
         Assert.Empty(await host.Call<IEnumerable<PortUsage>>("GetInstanceNetworkInfo", new { InstanceName = "Nobody" }));
@@ -188,13 +190,14 @@ public class InstanceTests
     [Fact]
     public async Task ManageInstanceGivesATokenOnlyForARunningCompatibleInstance()
     {
-        using var host = await StartWithAlpha(null, new { InstanceName = "Old01", AMPVersion = "2.4.0.0" }, new { InstanceName = "New01", AMPVersion = "2.7.0.0" });
+        using var host = await StartWithAlpha(null, new { InstanceName = "Old01", AMPVersion = "2.4.0.0" }, new { InstanceName = "Min01", AMPVersion = "2.5.0.0" }, new { InstanceName = "New01", AMPVersion = "2.7.0.0" });
         async Task<ActionResult<string>> Manage(string name) => await host.Call<ActionResult<string>>("ManageInstance", new { InstanceId = Instance(host, name).InstanceID });
 
         Assert.Equal("The specified instance is not running", (await Manage("Alpha01")).Reason);
-        foreach (var name in new[] { "Alpha01", "Old01", "New01" })
+        foreach (var name in new[] { "Alpha01", "Old01", "Min01", "New01" })
             await Instance(host, name).Start();
         Assert.False(string.IsNullOrEmpty((await Manage("Alpha01")).Result));
+        Assert.False(string.IsNullOrEmpty((await Manage("Min01")).Result));
         Assert.Equal("This instance is running an older version of AMP, it must be upgraded to v2.5.0.0 or newer.", (await Manage("Old01")).Reason);
         Assert.StartsWith("This instance is running a newer version of AMP than this ADS instance. This instance is version 2.7.0.0 but this ADS instance is version 2.6.0.0.", (await Manage("New01")).Reason);
 

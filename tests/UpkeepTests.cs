@@ -149,5 +149,9 @@ public class UpkeepTests
         await TestHost.Until(() => ((CompositeServerStatus)host.App).GetEntriesSince().Any(e => e.Contents.Contains("Auto01 - exit code 1 (StopRequested)")));
         await Task.Delay(300);
         Assert.False(instances[0].Running);
+
+        using var off = await TestHost.StartAsync(new { ADS = new { AutostartInstances = false } }, TestHost.WithInstances(new { InstanceName = "Auto01", DaemonAutostart = true }));
+        await off.Tasks.Tasks.Single(t => t.Name == "Boot instances").Finished;
+        Assert.False(Instances(off).Instances[0].Running);
     }
 }
