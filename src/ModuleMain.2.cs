@@ -667,9 +667,7 @@ public sealed partial class ModuleMain : AppModule, IUpdateInterval, IDisposable
                         log.Warning($"Failed to update {repo}");
                         log.WriteException(e);
                         failedRepos.Add(repo.ToString());
-                        // An exception stops the whole loop, not just this repo. The finally then
-                        // ends the task as Failed and lists the repos collected so far.
-                        return;
+                        continue;
                     }
 
                     // Cancellation is checked again after each repo, so the repo in progress

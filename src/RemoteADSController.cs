@@ -132,7 +132,9 @@ namespace ADSModule
 
         public async Task PushAllRefreshSettings()
         {
+            // Only logged-in targets can take the settings; the others get them after their login.
             var targets = GetRemoteSnapshot()
+                .Where(r => r.RemoteIM?.IsLoggedIn == true)
                 .OrderBy(r => r.FriendlyName)
                 .ToList();
             foreach (var RTarg in targets)

@@ -566,8 +566,10 @@ namespace ADSModule
 			if (RemoteTasks.TryGetValue(ToRemove, out var Task))
 			{
 				var _task = Task;
-				// The local copy is always ended as Completed, whatever the remote outcome.
-				_task.End(TaskState.Completed, "");
+				// A task that the remote already ended keeps that state and reason; any other is
+				// ended as Completed.
+				bool ended = IsEndState(_task.State);
+				_task.End(ended ? _task.State : TaskState.Completed, ended ? ((ActionResult)_task).Reason : "");
 				// Can fail if ClearRemoteTasks removed the entry in between.
 				if (RemoteTasks.TryRemove(ToRemove, out _))
 				{

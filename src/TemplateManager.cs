@@ -229,11 +229,11 @@ namespace ADSModule
 			Version? remoteAdsVer = remote.Instances.FirstOrDefault(i => (i.Module == "ADS"))?.AMPVersion;
 
 			// The minimum version check only applies to GenericModule deployments with
-			// MatchVersion on. If the remote has no ADS instance, remoteAdsVer is null, the
-			// comparison is false, and deployment goes ahead.
+			// MatchVersion on. If the remote has no ADS instance, remoteAdsVer is null and
+			// deployment goes ahead.
 			if (newInstance.Module == nameof(Module.GenericModule) && newInstance.MatchVersion &&
 				!string.IsNullOrWhiteSpace(ProvisionSettings.ValueOrDefault("GenericModule.Meta.MinAMPVersion")) &&
-				remoteAdsVer < Version.Parse(ProvisionSettings.ValueOrDefault("GenericModule.Meta.MinAMPVersion")!)
+				remoteAdsVer != null && remoteAdsVer < Version.Parse(ProvisionSettings.ValueOrDefault("GenericModule.Meta.MinAMPVersion")!)
 				)
 			{
 				return ActionResult<AMPInstanceBase>.FailureReason($"The instance version {remoteAdsVer} is lower than the minimum version of {ProvisionSettings["GenericModule.Meta.MinAMPVersion"]} for this template");

@@ -56,7 +56,7 @@ public partial class WebMethods : WebMethodsBase, IPermissionNodesProvider, IIns
 					// "GenericModule.Meta.DisplayName". Three-segment keys such as "Core.Login.X"
 					// keep their name, which is why the Core.Login. and Core.Security. filter
 					// below can drop them.
-					var key = parts[0].Trim().Split('.').Length == 2 ? "GenericModule." + parts[0] : parts[0].Trim();
+					var key = parts[0].Trim().Split('.').Length == 2 ? "GenericModule." + parts[0].Trim() : parts[0].Trim();
 					if (key.StartsWith("Core.Login.", StringComparison.InvariantCultureIgnoreCase) || key.StartsWith("Core.Security.", StringComparison.InvariantCultureIgnoreCase))
 						continue;
 					settings[key] = parts[1];
@@ -97,7 +97,7 @@ public partial class WebMethods : WebMethodsBase, IPermissionNodesProvider, IIns
 			};
 			if (!string.IsNullOrWhiteSpace(spec.DeprecatedReason))
 				spec.FriendlyName += " [Deprecated]";
-			if (spec.ContainerSupport == ContainerSupport.Any && settings.TryGetValue("GenericModule.Meta.SpecificDockerImage", out var specific) && string.IsNullOrWhiteSpace(specific))
+			if (spec.ContainerSupport == ContainerSupport.Any && settings.TryGetValue("GenericModule.Meta.SpecificDockerImage", out var specific) && !string.IsNullOrWhiteSpace(specific))
 			{
 				spec.ContainerSupport = ContainerSupport.Linux;
 				spec.ContainerReason = "This application has extra requirements or dependencies that may not be satisfied by the host system.";

@@ -360,6 +360,8 @@ namespace ADSModule
             {
                 getTemplateTask.End(TaskState.Faulted, getTemplateResult.StatusDetail);
                 portLease.ReleaseLease();
+                if (NewUserCreated)
+                    await InstanceInfo.DeleteInstanceUser(NewUsername);
                 return RunningTask.FailureReason(getTemplateResult.StatusDetail);
             }
 
@@ -370,6 +372,8 @@ namespace ADSModule
             if (!await Target.Authenticate())
             {
                 portLease.ReleaseLease();
+                if (NewUserCreated)
+                    await InstanceInfo.DeleteInstanceUser(NewUsername);
                 return RunningTask.FailureReason($"Failed to connect to target {LocalInstanceManager.GetTargetDisplayName(Target)}");
             }
 

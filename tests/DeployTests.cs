@@ -47,7 +47,7 @@ public class DeployADSTemplateTests
             context.Response.Close();
             return (context.Request.Headers, body);
         });
-        using var host = await TestHost.StartAsync();
+        using var host = await TestHost.StartAsync(new { Defaults = new { MatchVersion = true } });
         var template = await MakeTemplate(host, callback: $"http://127.0.0.1:{port}/deployed");
         Target(host, "Weak", 1);
         var strong = Target(host, "Strong", 9);
@@ -65,6 +65,11 @@ public class DeployADSTemplateTests
         Assert.Equal(("s3cret", instance.InstanceID.ToString(), strong.InstanceId.ToString()), ((string)payload["Secret"], (string)payload["Info"]!["InstanceId"], (string)payload["Info"]!["TargetId"]));
         var signed = $"{headers[HTTPCommon.HEADER_TIMESTAMP]}.{headers[HTTPCommon.HEADER_NONCE]}.{body}";
         Assert.Equal(Convert.ToHexString(HMACSHA256.HashData(HTTPCommon.SigningKey, Encoding.UTF8.GetBytes(signed))).ToLowerInvariant(), headers[HTTPCommon.HEADER_SIGNATURE]);
+
+        // Behind the licence check: a minimum version does not refuse a target that lists no ADS instance.
+        var generic = new DeploymentTemplate { Name = "Generic", Module = "GenericModule", SettingMappings = new() { ["GenericModule.Meta.MinAMPVersion"] = "2.5.0" } };
+        var deployed = await ((WebMethods)host.Methods).templateManager.DeployTemplate(generic, strong);
+        Assert.True(deployed.Status, deployed.Reason);
     }
 
     [Fact]
@@ -133,9 +138,10 @@ public class DeployTemplateTests(TargetFixture fixture) : IClassFixture<TargetFi
         var template = await DeployADSTemplateTests.MakeTemplate(host);
         await Attach(host);
 
-        var refused = await host.Call<RunningTask>("DeployTemplate", new { TemplateID = template.Id });
+        var refused = await host.Call<RunningTask>("DeployTemplate", new { TemplateID = template.Id, NewUsername = "player1", NewPassword = "pw1" });
 
         Assert.Equal("No viable deployment target could be found. Target: The target reported no provision fitness.", refused.Reason);
+        Assert.False(host.Auth.Users.ContainsKey("player1"));
         Assert.Contains(host.Tasks.Tasks, t => t.Name == "Selecting Template Source" && t.State == TaskState.Faulted);
         Assert.Empty(Leases(host));
         Assert.Equal("No such template with Id 99", (await host.Call<RunningTask>("DeployTemplate", new { TemplateID = 99 })).Reason);

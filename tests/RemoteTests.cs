@@ -76,6 +76,7 @@ public class RemoteTests(TargetFixture fixture) : IClassFixture<TargetFixture>
     public async Task PollingBringsTheTargetOnlineAndSetsItsSettings()
     {
         using var host = await TestHost.StartAsync(new { ADS = new { Mode = "Controller", ConfigurationRepositories = new[] { "examples" } }, Defaults = new { PropagateAuthServer = true, DefaultAuthServerURL = "http://panel.example:8080/" } });
+        Assert.True(((WebMethods)host.Methods).AttachADS("Amsterdam", false, "127.0.0.1", TestHost.FreePort(), Guid.NewGuid(), From("127.0.0.1")).Status);
 
         var remote = await Attach(host);
 
@@ -248,5 +249,11 @@ public class RemoteTasksMonitorTests
         Assert.Contains(("refreshgroup", $"Instances.{group}.Manage"), pushed);
         Assert.Equal(3, updates);
         Assert.Null(await monitor.WaitForEnd(taskId, TimeSpan.FromSeconds(1)));
+
+        var failedId = Guid.NewGuid();
+        Send("refreshtask", new RunningTask { Id = failedId, Name = "Updating remote sources", State = TaskState.Failed, Reason = "Failed to update owner/a:main." });
+        var failed = tasks.Tasks.Single(t => t.Id == failedId);
+        Send("removetask", failedId.ToString());
+        Assert.Equal((TaskState.Failed, false, "Failed to update owner/a:main."), (failed.State, failed.Status, failed.Reason));
     }
 }

@@ -27,7 +27,7 @@ public class RepositoryTests
         File.WriteAllText(Path.Combine(folder, "manifest.json"), $"{{\"Id\": \"tests\", \"RepoType\": \"AppTemplates\", \"Prefix\": \"{prefix}\"}}");
         File.WriteAllLines(Path.Combine(folder, "testgame.kvp"), [
             "Meta.DisplayName=Test Game", "Meta.Description=A game", "Meta.DisplayImageSource=url:https://img.example/g.png", "Meta.OS=Linux",
-            "Meta.Author=Tester", "Meta.ConfigRoot=testgame.kvp", $"Meta.AppConfigId={GameId}", "App.Ports=@IncludeJson[ports.json]", "Core.Login.Password=secret"]);
+            "Meta.Author=Tester", "Meta.ConfigRoot=testgame.kvp", $"Meta.AppConfigId={GameId}", "App.Ports=@IncludeJson[ports.json]", "Core.Login.Password=secret", "Meta.SpecificDockerImage="]);
         File.WriteAllText(Path.Combine(folder, "ports.json"), "[ { \"Port\": 27015 } ]");
         File.WriteAllLines(Path.Combine(folder, "broken.kvp"), ["Meta.DisplayName=Broken", $"Meta.AppConfigId={Guid.NewGuid()}"]);
     }
@@ -47,11 +47,11 @@ public class RepositoryTests
         return (bare, work);
     }
 
-    private static Action<string> WithMirror(string gitUrl, string zipUrl = null) => folder =>
+    private static Action<string> WithMirror(string gitUrl, string zipUrl = null, params RepoMirror[] more) => folder =>
     {
         Directory.CreateDirectory(Path.Combine(folder, "Plugins/ADSModule"));
         File.WriteAllText(Path.Combine(folder, "Plugins/ADSModule/RepoMirrors.json"),
-            Newtonsoft.Json.JsonConvert.SerializeObject(new[] { new RepoMirror { Owner = "owner", Repo = "repo", DefaultBranch = "main", GitUrl = gitUrl, ZipUrl = zipUrl } }));
+            Newtonsoft.Json.JsonConvert.SerializeObject(new[] { new RepoMirror { Owner = "owner", Repo = "repo", DefaultBranch = "main", GitUrl = gitUrl, ZipUrl = zipUrl } }.Concat(more)));
     };
 
     private static readonly object Repositories = new { ADS = new { ConfigurationRepositories = new[] { "owner/repo:main" } } };
@@ -98,7 +98,10 @@ public class RepositoryTests
             context.Response.Close();
         });
         var path = Environment.GetEnvironmentVariable("PATH");
-        using var host = await TestHost.StartAsync(Repositories, WithMirror("/nonexistent", $"http://127.0.0.1:{port}/repo.zip"));
+        // The first repository's download throws (a relative URL); the next is still fetched.
+        var broken = new RepoMirror { Owner = "owner", Repo = "broken", DefaultBranch = "main", GitUrl = "/nonexistent", ZipUrl = "relative/broken.zip" };
+        using var host = await TestHost.StartAsync(new { ADS = new { ConfigurationRepositories = new[] { "owner/broken:main", "owner/repo:main" } } },
+            WithMirror("/nonexistent", $"http://127.0.0.1:{port}/repo.zip", broken));
         try
         {
             Environment.SetEnvironmentVariable("PATH", Path.GetTempPath());
@@ -111,6 +114,7 @@ public class RepositoryTests
 
         Assert.True(File.Exists(Path.Combine(Templates, "owner-repo-main", "testgame.kvp")));
         Assert.False(File.Exists("owner-repo-main.zip"));
+        Assert.StartsWith("Failed to update owner/broken:main.", host.Tasks.Tasks.Single(t => t.Name == "Updating remote sources").Reason);
     }
 
     [Fact]
@@ -141,7 +145,8 @@ public class RepositoryTests
         WriteAppTemplates(Path.Combine(Templates, "owner-copy-main"), "");
         var lines = File.ReadAllLines(Path.Combine(folder, "testgame.kvp"));
         File.WriteAllLines(Path.Combine(folder, "hidden.kvp"), [.. lines, "Meta.Hidden=False"]);
-        File.WriteAllLines(Path.Combine(folder, "old.kvp"), [.. lines.Select(l => l.Replace("Test Game", "Old Game")), "Meta.DeprecatedReason=Replaced"]);
+        File.WriteAllLines(Path.Combine(folder, "old.kvp"), [.. lines.Select(l => l.Replace("Test Game", "Old Game").Replace("Meta.Description=", "Meta.Description = ")),
+            "Meta.DeprecatedReason=Replaced", "Meta.SpecificDockerImage=example/old:1"]);
         File.WriteAllLines(Path.Combine(Templates, "owner-copy-main", "same.kvp"), [.. lines.Select(l => l.Replace("Meta.Author=Tester", "Meta.Author=Other")), "Meta.ContainerPolicy=Blocked"]);
         File.WriteAllLines(Path.Combine(folder, "noid.kvp"), [.. lines.Select(l => l.StartsWith("Meta.AppConfigId") ? "Meta.AppConfigId=none" : l.Replace("Test Game", "No Id"))]);
 
@@ -151,7 +156,9 @@ public class RepositoryTests
         var game = apps.First(a => a.FriendlyName == "Test Game");
         Assert.Equal("[{\"Port\":27015}]", game.Settings["GenericModule.App.Ports"]);
         Assert.False(game.Settings.ContainsKey("Core.Login.Password"));
-        Assert.Equal(("owner-repo-main/testgame.kvp", SupportedOS.Linux), (game.Origin, game.SupportedPlatforms));
+        Assert.Equal(("owner-repo-main/testgame.kvp", SupportedOS.Linux, ContainerSupport.Any), (game.Origin, game.SupportedPlatforms, game.ContainerSupport));
+        var old = apps.Single(a => a.FriendlyName == "Old Game [Deprecated]");
+        Assert.Equal((ContainerSupport.Linux, "This application has extra requirements or dependencies that may not be satisfied by the host system."), (old.ContainerSupport, old.ContainerReason));
         Assert.Equal("This application cannot be run in a container.", apps.Single(a => a.FriendlyName.EndsWith("(owner-copy-main)")).ContainerReason);
     }
 
