@@ -179,12 +179,12 @@ namespace ADSModule
 			{
 				PostCreateAppActions.UpdateAndStart => StartupMode.Update_Start.ToString(),
 				PostCreateAppActions.UpdateAndStop => StartupMode.Update_Stop.ToString(),
-				PostCreateAppActions.UpdateOnly => StartupMode.Update_AND_START_WITR_TASKS.ToString(),
+				PostCreateAppActions.UpdateOnly => StartupMode.Update_Stop.ToString(),
 				PostCreateAppActions.InstallAndStart => StartupMode.Install_Start.ToString(),
-				PostCreateAppActions.InstallOnly => StartupMode.Install_OR_Update_AND_START.ToString(),
+				PostCreateAppActions.InstallOnly => StartupMode.Install_OR_Update_AND_Stop.ToString(),
 				_ => StartupMode.Install_OR_Update_AND_Stop.ToString()
 			};
-			log.Debug($"StartupMode: {StartupMode.Update_Start}");
+			log.Debug($"StartupMode: {ProvisionSettings["Core.AMP.AppStartupMode"]}");
 			
 			bool ContainerInstance = config.Defaults.UseDocker;
 

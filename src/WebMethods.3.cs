@@ -309,7 +309,7 @@ namespace ADSModule
 			}
 
 			Instance.DeploymentArgs["Core.AMP.AppStartupMode"] = GetStartupMode(PostCreate);
-			log.Debug($"StartupMode: {StartupMode.ExportAppAndCloneToNewInstance}");
+			log.Debug($"StartupMode: {Instance.DeploymentArgs["Core.AMP.AppStartupMode"]}");
 
 			// The outcome is reported through the task. NodeCacheInvalidated is raised after both
 			// success and failure, but not when an exception is thrown.

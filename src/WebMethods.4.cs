@@ -166,10 +166,10 @@ namespace ADSModule
 			{
 				return RunningTask.FailureReason("Template has no module or base template specified.");
 			}
-			// The HTTPS check applies only when a secret is supplied, and development mode skips
-			// it.
+			// The HTTPS check applies to the template's callback URL, which receives the secret,
+			// only when a secret is supplied, and development mode skips it.
 			if(!string.IsNullOrWhiteSpace(Secret)
-			   && module.config.ADS.TemplateCallbackURL.Scheme != "https"
+			   && Uri.TryCreate(template.CallbackURL, UriKind.Absolute, out Uri callbackUri) && callbackUri.Scheme != "https"
 			   && !module.config.ADS.DevelopmentMode)
 			{
 				return RunningTask.FailureReason("Security Failure - Template callback URL isn't HTTPS");
@@ -443,7 +443,7 @@ namespace ADSModule
 					FontIcon = fontIconFormat,
 					module.config.Community.GeographicLocation,
 					IpPort = instanceEndpoint?.Endpoint?.Replace("0.0.0.0", hostName) ?? "",
-					WebLink = instanceEndpoint?.Uri.Replace("0.0.0.0", hostName) ?? "",
+					WebLink = instanceEndpoint?.Uri?.Replace("0.0.0.0", hostName) ?? "",
 					DisplayLinkClass = string.IsNullOrWhiteSpace(instanceEndpoint?.Uri) ? "d-none" : "",
 					WelcomeMessage = WebUtility.HtmlEncode(targetInstance.WelcomeMessage),
 					DisplayMessageClass = string.IsNullOrWhiteSpace(targetInstance.WelcomeMessage) ? "d-none" : "",

@@ -537,7 +537,8 @@ namespace ADSModule
                     $"{task.TaskName} - {portLease.LeaseData.Port}",
                     Target is ContainerisedInstanceManager retryCim ? (retryCim.ContainerHostIPAddress ?? retryCim.HostIPAddress) : Target.HostIPAddress,
                     FriendlyName,
-                    ApplyDefaults
+                    ApplyDefaults,
+                    ExtraProvisionSettings
                 );
 
                 if (task.CancellationToken.IsCancellationRequested)

@@ -47,7 +47,7 @@ public class DeployADSTemplateTests
             context.Response.Close();
             return (context.Request.Headers, body);
         });
-        using var host = await TestHost.StartAsync(new { Defaults = new { MatchVersion = true } });
+        using var host = await TestHost.StartAsync(new { Defaults = new { MatchVersion = true }, ADS = new { DevelopmentMode = true } });
         var template = await MakeTemplate(host, callback: $"http://127.0.0.1:{port}/deployed");
         Target(host, "Weak", 1);
         var strong = Target(host, "Strong", 9);
@@ -68,8 +68,12 @@ public class DeployADSTemplateTests
 
         // Behind the licence check: a minimum version does not refuse a target that lists no ADS instance.
         var generic = new DeploymentTemplate { Name = "Generic", Module = "GenericModule", SettingMappings = new() { ["GenericModule.Meta.MinAMPVersion"] = "2.5.0" } };
-        var deployed = await ((WebMethods)host.Methods).templateManager.DeployTemplate(generic, strong);
+        var deployed = await ((WebMethods)host.Methods).templateManager.DeployTemplate(generic, strong, PostCreate: PostCreateAppActions.UpdateOnly);
         Assert.True(deployed.Status, deployed.Reason);
+        // The update-only and install-only actions write a startup mode that leaves the app stopped.
+        Assert.Equal("Update_Stop", deployed.Result.DeploymentArgs["Core.AMP.AppStartupMode"]);
+        deployed = await ((WebMethods)host.Methods).templateManager.DeployTemplate(generic, strong, PostCreate: PostCreateAppActions.InstallOnly);
+        Assert.Equal("Install_OR_Update_AND_Stop", deployed.Result.DeploymentArgs["Core.AMP.AppStartupMode"]);
     }
 
     [Fact]
@@ -83,7 +87,9 @@ public class DeployADSTemplateTests
         Assert.Equal("No viable deployment target could be found.\nRequired tags: none\nLocal Instances: The target reported no provision fitness.", none.Reason);
         Assert.Equal("No such template with Id 99", (await Deploy(new { TemplateID = 99 })).Reason);
         Assert.Equal("Deploying templates with auto-generated users requires the Commercial Usage licence feature.", (await Deploy(new { TemplateID = template.Id, NewUsername = "fresh" })).Reason);
-        host.SetConfig("ADSModule.ADS.TemplateCallbackURL", "http://127.0.0.1/callback");
+        // The secret goes to the template's own callback URL, which must be HTTPS.
+        template.CallbackURL = "http://127.0.0.1/callback";
+        await host.Call<ActionResult>("UpdateDeploymentTemplate", new { templateToUpdate = template });
         Assert.Equal("Security Failure - Template callback URL isn't HTTPS", (await Deploy(new { TemplateID = template.Id, Secret = "s" })).Reason);
         template.Module = null;
         await host.Call<ActionResult>("UpdateDeploymentTemplate", new { templateToUpdate = template });

@@ -248,7 +248,7 @@ public class InstanceTests
         using var host = await TestHost.StartAsync(prepare: TestHost.WithInstances(
             new { InstanceName = "Url01", DisplayImageSource = "url:https://img.example/a.png" },
             new { InstanceName = "Internal01", DisplayImageSource = "internal:MinecraftJava" },
-            new { InstanceName = "Plain01", DisplayImageSource = "nocolon" }));
+            new { InstanceName = "Plain01", DisplayImageSource = "nocolon", ApplicationEndpoints = new[] { new { Endpoint = "0.0.0.0:25565" } } }));
         await Instance(host, "Internal01").Start();
         Instance(host, "Internal01").AppState = ApplicationState.Starting;
 
@@ -263,5 +263,6 @@ public class InstanceTests
         Assert.Contains(">pending<", starting);
         Assert.Contains("src=\"\"", plain);
         Assert.Contains("#222 none center", plain);
+        Assert.Contains("<code>example.org:25565</code>", plain);
     }
 }

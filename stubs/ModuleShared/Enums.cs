@@ -15,7 +15,7 @@ public enum Module { Minecraft, GenericModule }
 
 public enum StartupMode
 {
-    Update_Start, Update_Stop, Update_AND_START_WITR_TASKS, Install_Start, Install_OR_Update_AND_START, Install_OR_Update_AND_Stop,
+    Update_Start, Update_Stop, Install_Start, Install_OR_Update_AND_Stop,
     ExportAppAndCloneToNewInstance, ExportAppAndCloneDoNotStart, ExportAppAndRestoreToExistingInstance, ExportAppAndFinishInstance,
     PerformInitialStartAndStop, InstallFromScratch
 }
