@@ -265,7 +265,7 @@ public class InstanceDatastoreManager
 					return ActionResult.FailureReason("The drive must be formatted as NTFS or ReFS.");
 				if (driveInfo.DriveType == DriveType.Network)
 					return ActionResult.FailureReason("Network Shares cannot be used as datastore locations. To store AMP data on a remote device, you must use iSCSI or similar remote volume storage.");
-				if (newDatastore.Directory.Length >= 9 && newDatastore.Directory.Substring(1, 8).Equals(@"\Users\", StringComparison.OrdinalIgnoreCase))
+				if (newDatastore.Directory.Length >= 9 && newDatastore.Directory.Substring(2, 7).Equals(@"\Users\", StringComparison.OrdinalIgnoreCase))
 					return ActionResult.FailureReason(@"Datastores cannot be created in user profile directories. They should ideally be created in the root of a drive. E.g. D:\AMPDatastore\");
 
 				// The users folder is the parent of the current profile. For example, C:\Users\svc
@@ -279,7 +279,9 @@ public class InstanceDatastoreManager
 			else if (OperatingSystem.IsLinux())
 			{
 				string[] mounts = await File.ReadAllLinesAsync("/proc/mounts");
-				string line = mounts.FirstOrDefault(x => x.StartsWith(newDatastore.Directory));
+				// The second field of a /proc/mounts line is the mount point. The directory lies on
+				// the deepest mount point that holds it.
+				string line = mounts.Where(x => (newDatastore.Directory.TrimEnd('/') + "/").StartsWith(x.Split(' ')[1].TrimEnd('/') + "/")).MaxBy(x => x.Split(' ')[1].Length);
 				if (line != null)
 				{
 					var lineSplit = line.Split(' ');

@@ -52,6 +52,8 @@ namespace ADSModule
             bool keepExistingId,
             bool andDeleteLocalWhenDone)
         {
+            try
+            {
                 await local.Stop();
                 local.Busy = true;
                 ActionResult results = await target.CreateInstance(local, PostCreateAppActions.None);
@@ -72,7 +74,7 @@ namespace ADSModule
                 }
                 // The archive is created inside the directory being walked, so the loop below must
                 // skip it.
-                string ZipFilePath = Path.Combine(local.Path, $"{local.InstanceID}-{DateTime.UtcNow:s}.zip");
+                string ZipFilePath = Path.Combine(local.Path, $"{local.InstanceID}-{DateTime.UtcNow:yyyy-MM-dd-HH-mm-ss}.zip");
                 string zipFullPath = Path.GetFullPath(ZipFilePath);
                 await using FileStream zipFileStream = new(ZipFilePath, FileMode.Create);
                 using (ZipArchive archive = new(zipFileStream, ZipArchiveMode.Create))
@@ -92,6 +94,11 @@ namespace ADSModule
                     }
                     return null;
                 }
+            }
+            finally
+            {
+                local.Busy = false;
+            }
         }
     }
 }

@@ -610,9 +610,11 @@ public sealed partial class ModuleMain : AppModule, IUpdateInterval, IDisposable
 
             // Track repos that failed to update
             var failedRepos = new List<string>();
+            bool lockTaken = false;
 
             try {
                 await refreshLock.WaitAsync(refreshCancellation.Token);
+                lockTaken = true;
 
                 // Get a list of remote sources and delete anything that exists locally, but isn't in the list
                 var remoteRepositories = await GetRemoteConfigStores();
@@ -700,7 +702,7 @@ public sealed partial class ModuleMain : AppModule, IUpdateInterval, IDisposable
                 // The app cache and app list are refreshed even after a cancel or failure.
                 methods.RefreshAppCache();
 
-                if(refreshLock.CurrentCount == 0) {
+                if(lockTaken) {
                     refreshLock.Release();
                 }
 

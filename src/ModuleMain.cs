@@ -77,6 +77,7 @@ namespace ADSModule
 
         public async Task<ActionResult> Start()
         {
+            State = ApplicationState.Ready;
             return ActionResult.Success;
         }
 

@@ -78,6 +78,21 @@ public class RepositoryTests
         Git(work, $"push -q {bare} main");
         await host.Module.RefreshRemoteConfigStores(true);
         Assert.True(File.Exists(Path.Combine(Templates, "owner-repo-main", "added.kvp")));
+
+        // A refresh cancelled while it waits for another refresh's lock leaves that lock held.
+        var refreshLock = (SemaphoreSlim)typeof(ModuleMain).GetField("refreshLock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        await refreshLock.WaitAsync();
+        try
+        {
+            var waiting = host.Module.RefreshRemoteConfigStores(true);
+            host.Tasks.Tasks.Single(t => t.Name == "Updating remote sources" && t.EndTime == null).Cancel();
+            await waiting;
+            Assert.Equal(0, refreshLock.CurrentCount);
+        }
+        finally
+        {
+            refreshLock.Release();
+        }
     }
 
     [Fact]

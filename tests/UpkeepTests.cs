@@ -29,6 +29,10 @@ public class UpkeepTests
         var vds = TestHost.Field<IVirtualDirectoryService>(host.Module, "vds");
         Assert.Equal(Path.GetFullPath("instances"), vds.Directories["Datastore-DefaultDatastore"].FullName);
         Assert.True(vds.Directories.ContainsKey("Alpha01"));
+        var app = (CompositeServerStatus)host.App;
+        app.Stop();
+        await app.Start();
+        Assert.Equal(ApplicationState.Ready, app.State);
     }
 
     [Fact]
