@@ -61,14 +61,18 @@ namespace ADSModule
         public async Task<ActionResult> ExtractToAllInstances(string SourceArchive)
         {
             var targets = GetRemoteSnapshot();
+            // A target that fails is reported once every target has been tried.
+            ActionResult failure = null;
             foreach (var iw in targets)
             {
                 if (iw.RemoteIM is not null)
                 {
-                    await iw.RemoteIM.ExtractToAllInstances(SourceArchive);
+                    var result = await iw.RemoteIM.ExtractToAllInstances(SourceArchive);
+                    if (!result.Status)
+                        failure = result;
                 }
             }
-            return ActionResult.Success;
+            return failure ?? ActionResult.Success;
         }
 
         private List<RemoteADSInstance> GetRemoteSnapshot()
@@ -213,10 +217,20 @@ namespace ADSModule
                 // before its connection is disposed.
                 RemoteInstances.Remove(DelInst);
             }
-            DelInst.TasksMonitor?.Dispose();
-            DelInst.TasksMonitor = null;
-            DelInst.RemoteIM?.Dispose();
-            DelInst.RemoteIM = null;
+            // An update of this target that is under way ends before its connection is disposed.
+            var updateLock = GetRemoteUpdateLock(InstanceId);
+            updateLock.Wait();
+            try
+            {
+                DelInst.TasksMonitor?.Dispose();
+                DelInst.TasksMonitor = null;
+                DelInst.RemoteIM?.Dispose();
+                DelInst.RemoteIM = null;
+            }
+            finally
+            {
+                updateLock.Release();
+            }
             data.Delete(DelInst);
             InvalidatePermissions?.Invoke();
             return ActionResult.Success;
@@ -233,13 +247,23 @@ namespace ADSModule
             remote.URL = Url;
             remote.Description = Description;
             remote.Tags = Tags;
-            // The URL may have changed, so the old monitor and connection are dropped. The
-            // background update builds a new connection from the new URL.
-            remote.TasksMonitor?.Dispose();
-            remote.TasksMonitor = null;
-            remote.RemoteIM?.Dispose();
-            remote.RemoteIM = null;
-            remote.State = RemoteInstanceState.Pending;
+            // The URL may have changed, so the old monitor and connection are dropped, once an
+            // update of this target that is under way has ended. The background update builds a
+            // new connection from the new URL.
+            var updateLock = GetRemoteUpdateLock(InstanceId);
+            updateLock.Wait();
+            try
+            {
+                remote.TasksMonitor?.Dispose();
+                remote.TasksMonitor = null;
+                remote.RemoteIM?.Dispose();
+                remote.RemoteIM = null;
+                remote.State = RemoteInstanceState.Pending;
+            }
+            finally
+            {
+                updateLock.Release();
+            }
             data.Update(remote);
             InvalidatePermissions?.Invoke();
             // The background update is fire-and-forget. Suppressing flow keeps the caller's
@@ -640,6 +664,8 @@ namespace ADSModule
 
             foreach (var asyncLock in locksToDispose)
             {
+                // An update that holds the lock releases it before it is disposed.
+                asyncLock?.Wait();
                 asyncLock?.Dispose();
             }
 

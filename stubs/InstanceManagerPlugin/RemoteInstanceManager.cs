@@ -146,8 +146,9 @@ namespace InstanceManagerPlugin
             }
         }
 
-        /// <summary>The target host's file manager is not part of this stand-in; nothing is extracted.</summary>
-        public Task ExtractToAllInstances(string sourceArchive) => Task.CompletedTask;
+        /// <summary>The target host's file manager is not part of this stand-in; nothing is extracted, which is a failure.</summary>
+        public Task<ActionResult> ExtractToAllInstances(string sourceArchive)
+            => Task.FromResult(ActionResult.FailureReason($"Nothing was extracted to the instances on {FriendlyName}: the target's file manager is not part of this stand-in."));
 
         public Task<bool> Authenticate() => Task.FromResult(IsLoggedIn);
 
