@@ -217,20 +217,7 @@ namespace ADSModule
                 // before its connection is disposed.
                 RemoteInstances.Remove(DelInst);
             }
-            // An update of this target that is under way ends before its connection is disposed.
-            var updateLock = GetRemoteUpdateLock(InstanceId);
-            updateLock.Wait();
-            try
-            {
-                DelInst.TasksMonitor?.Dispose();
-                DelInst.TasksMonitor = null;
-                DelInst.RemoteIM?.Dispose();
-                DelInst.RemoteIM = null;
-            }
-            finally
-            {
-                updateLock.Release();
-            }
+            DropConnection(DelInst);
             data.Delete(DelInst);
             InvalidatePermissions?.Invoke();
             return ActionResult.Success;
@@ -247,23 +234,10 @@ namespace ADSModule
             remote.URL = Url;
             remote.Description = Description;
             remote.Tags = Tags;
-            // The URL may have changed, so the old monitor and connection are dropped, once an
-            // update of this target that is under way has ended. The background update builds a
-            // new connection from the new URL.
-            var updateLock = GetRemoteUpdateLock(InstanceId);
-            updateLock.Wait();
-            try
-            {
-                remote.TasksMonitor?.Dispose();
-                remote.TasksMonitor = null;
-                remote.RemoteIM?.Dispose();
-                remote.RemoteIM = null;
-                remote.State = RemoteInstanceState.Pending;
-            }
-            finally
-            {
-                updateLock.Release();
-            }
+            // The URL may have changed, so the old monitor and connection are dropped. The
+            // background update builds a new connection from the new URL.
+            DropConnection(remote);
+            remote.State = RemoteInstanceState.Pending;
             data.Update(remote);
             InvalidatePermissions?.Invoke();
             // The background update is fire-and-forget. Suppressing flow keeps the caller's
@@ -276,6 +250,27 @@ namespace ADSModule
                 });
             }
             return ActionResult.Success;
+        }
+
+        /// <summary>
+        /// Disposes the target's monitor and connection once an update of it that is under way has
+        /// ended.
+        /// </summary>
+        private void DropConnection(RemoteADSInstance remote)
+        {
+            var updateLock = GetRemoteUpdateLock(remote.InstanceId);
+            updateLock.Wait();
+            try
+            {
+                remote.TasksMonitor?.Dispose();
+                remote.TasksMonitor = null;
+                remote.RemoteIM?.Dispose();
+                remote.RemoteIM = null;
+            }
+            finally
+            {
+                updateLock.Release();
+            }
         }
 
         public ActionResult Add(Guid InstanceId, string FriendlyName, string Host, int Port, bool IsHTTPS)
